@@ -1,0 +1,68 @@
+using System;
+
+namespace ObdaVel
+{
+    public class FirmwareVersion : IComparable<FirmwareVersion>, IEquatable<FirmwareVersion>
+    {
+        public int Major { get; set; }
+        public int Minor { get; set; }
+        public int Patch { get; set; }
+
+        public FirmwareVersion(int major, int minor = 0, int patch = 0)
+        {
+            Major = major;
+            Minor = minor;
+            Patch = patch;
+        }
+
+        public int CompareTo(FirmwareVersion other)
+        {
+            int cmp = Major.CompareTo(other.Major);
+            if(cmp != 0)
+            {
+                return cmp;
+            }
+
+            cmp = Minor.CompareTo(other.Minor);
+            if(cmp != 0)
+            {
+                return cmp;
+            }
+
+            return Patch.CompareTo(other.Patch);
+        }
+
+        public bool Equals(FirmwareVersion other)
+        {
+            return (Major == other.Major) && (Minor == other.Minor) && (Patch == other.Patch);
+        }
+
+        public override string ToString()
+        {
+            return $"{Major}.{Minor}.{Patch}";
+        }
+
+        public static FirmwareVersion Parse(string stringVersion)
+        {
+            var components = stringVersion.Split(new char[] { '-' }, 2)[0].Split(new char[] { '.' });
+            if(components.Length > 3 || components.Length == 0)
+            {
+                throw new ArgumentException("Invalid version string", stringVersion);
+            }
+
+            System.Int32 major = System.Int32.Parse(components[0]);
+            System.Int32 minor = 0;
+            System.Int32 patch = 0;
+            if(components.Length > 1)
+            {
+                minor = System.Int32.Parse(components[1]);
+                if(components.Length > 2)
+                {
+                    patch = System.Int32.Parse(components[2]);
+                }
+            }
+
+            return new FirmwareVersion(major, minor, patch);
+        }
+    }
+}
