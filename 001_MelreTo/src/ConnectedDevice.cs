@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FendeTec;
-using FendeTec.Enumerate;
-using FendeTec.Tools;
+using ObdaVel.Enumerate;
 
 using ObdaVel;
 using ObdaVel.Model;

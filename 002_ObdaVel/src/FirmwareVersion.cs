@@ -7,6 +7,10 @@ namespace ObdaVel
         public int Major { get; set; }
         public int Minor { get; set; }
         public int Patch { get; set; }
+        /// <summary>
+        /// What follows the first '-' of the parsed string, such as "B2" in "1.3.0-B2"; null when there is none.
+        /// </summary>
+        public string HwRev { get; set; }
 
         public FirmwareVersion(int major, int minor = 0, int patch = 0)
         {
@@ -44,7 +48,8 @@ namespace ObdaVel
 
         public static FirmwareVersion Parse(string stringVersion)
         {
-            var components = stringVersion.Split(new char[] { '-' }, 2)[0].Split(new char[] { '.' });
+            var parts = stringVersion.Split(new char[] { '-' }, 2);
+            var components = parts[0].Split(new char[] { '.' });
             if(components.Length > 3 || components.Length == 0)
             {
                 throw new ArgumentException("Invalid version string", stringVersion);
@@ -62,7 +67,7 @@ namespace ObdaVel
                 }
             }
 
-            return new FirmwareVersion(major, minor, patch);
+            return new FirmwareVersion(major, minor, patch) { HwRev = parts.Length > 1 ? parts[1] : null };
         }
     }
 }

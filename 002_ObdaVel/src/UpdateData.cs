@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using System.Security;
 using System.Linq;
 
-using FendeTec.Enumerate;
+using ObdaVel.Enumerate;
 
 
 

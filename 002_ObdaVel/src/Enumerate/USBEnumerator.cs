@@ -53,6 +53,51 @@ namespace ObdaVel.Enumerate
             return result;
         }
 
+        /// <summary>
+        /// Counts the present devices in the tree whose hardware id matches one of the filters,
+        /// whether or not they have a serial port.
+        /// </summary>
+        public static int CountMatchingUSBDevices(List<USBDeviceFilter> deviceFilter, string deviceTree)
+        {
+            int count = 0;
+            using (var deviceInfo = SetupDiGetClassDevs(IntPtr.Zero, deviceTree, IntPtr.Zero, GetClassDevsFlags.DIGCF_ALLCLASSES | GetClassDevsFlags.DIGCF_PRESENT))
+            {
+                if (deviceInfo.IsInvalid)
+                {
+                    return count;
+                }
+                int memberIndex = 0;
+                var devInfo = SP_DEVINFO_DATA.Create();
+                while (SetupDiEnumDeviceInfo(deviceInfo, memberIndex, ref devInfo))
+                {
+                    memberIndex++;
+                    var bufferAsArray = new byte[512];
+                    if (!SetupApi.SetupDiGetDeviceRegistryProperty(deviceInfo, ref devInfo, SetupApi.DeviceRegProperty.SPDRP_HARDWAREID, out var regDataType, bufferAsArray, out var requiredSize))
+                    {
+                        continue;
+                    }
+                    List<string> hwidStrings;
+                    switch (regDataType)
+                    {
+                        case AdvApi32.RegValueType.REG_SZ:
+                        case AdvApi32.RegValueType.REG_EXPAND_SZ:
+                            hwidStrings = new List<string> { UnicodeStringFromWin32Buffer(bufferAsArray) };
+                            break;
+                        case AdvApi32.RegValueType.REG_MULTI_SZ:
+                            hwidStrings = UnicodeStringArrayFromWin32Buffer(bufferAsArray);
+                            break;
+                        default:
+                            continue;
+                    }
+                    if (hwidStrings.Exists(hwid => deviceFilter.Exists(filter => filter.MatchAgainstHardwareId(hwid, deviceTree))))
+                    {
+                        count++;
+                    }
+                }
+            }
+            return count;
+        }
+
         internal static List<USBSerialPort> enumerateUSBSerialPortsForTree(List<USBDeviceFilter> deviceFilter, string deviceTree)
         {
             var result = new List<USBSerialPort>();

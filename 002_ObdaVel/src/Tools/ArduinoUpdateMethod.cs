@@ -1,6 +1,5 @@
 using ObdaVel.Model;
-using FendeTec.Enumerate;
-using FendeTec.Tools;
+using ObdaVel.Enumerate;
 
 using System;
 using System.Diagnostics;
@@ -23,7 +22,7 @@ namespace ObdaVel.Tools
     protected bool NeedsLowSpeedTouch;
     protected string FirmwareFileName;
 
-    public ArduinoUpdateMethod(UserToolData toolData, BoardType board, USBSerialPort port, string filename, UInt32 baudRate=115200)
+    public ArduinoUpdateMethod(UpdateData toolData, BoardType board, USBSerialPort port, string filename, UInt32 baudRate=115200)
     {
       // The avrdude path is taken from the data directory's Loader folder.
       AvrdudePath = toolData.PathForFile("Loader\\avrdude.exe");

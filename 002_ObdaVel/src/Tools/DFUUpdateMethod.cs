@@ -1,4 +1,4 @@
-using FendeTec.Enumerate;
+using ObdaVel.Enumerate;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -21,7 +21,7 @@ namespace ObdaVel.Tools
 
         public static readonly List<USBDeviceFilter> dfuDevices = new List<USBDeviceFilter>()
         {
-            new USBDeviceFilter(VID: 0x32b6, PID: 0x0800),
+            new USBDeviceFilter(vendorId: 0x32b6, productId: 0x0800),
         };
 
         protected static readonly int SerialKnockTimeoutMs = 10000;

@@ -13,7 +13,7 @@ public struct EncoderDiv : IFlatbufferObject
 {
   private Table __p;
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
-  public static void ValidateVersion() { FlatBufferConstants.FLATBUFFERS_23_5_26(); }
+  public static void ValidateVersion() { FlatBufferConstants.FLATBUFFERS_25_2_10(); }
   public static EncoderDiv GetRootAsEncoderDiv(ByteBuffer _bb) { return GetRootAsEncoderDiv(_bb, new EncoderDiv()); }
   public static EncoderDiv GetRootAsEncoderDiv(ByteBuffer _bb, EncoderDiv obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
   public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }

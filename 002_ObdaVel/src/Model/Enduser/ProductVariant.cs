@@ -13,7 +13,7 @@ public struct ProductVariant : IFlatbufferObject
 {
   private Table __p;
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
-  public static void ValidateVersion() { FlatBufferConstants.FLATBUFFERS_23_5_26(); }
+  public static void ValidateVersion() { FlatBufferConstants.FLATBUFFERS_25_2_10(); }
   public static ProductVariant GetRootAsProductVariant(ByteBuffer _bb) { return GetRootAsProductVariant(_bb, new ProductVariant()); }
   public static ProductVariant GetRootAsProductVariant(ByteBuffer _bb, ProductVariant obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
   public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
@@ -104,5 +104,17 @@ public class ProductVariantT
   }
 }
 
+
+static public class ProductVariantVerify
+{
+  static public bool Verify(Google.FlatBuffers.Verifier verifier, uint tablePos)
+  {
+    return verifier.VerifyTableStart(tablePos)
+      && verifier.VerifyString(tablePos, 4 /*VariantName*/, true)
+      && verifier.VerifyString(tablePos, 6 /*VariantDescription*/, true)
+      && verifier.VerifyVectorOfTables(tablePos, 8 /*EncoderDivs*/, ObdaVel.Model.Enduser.EncoderDivVerify.Verify, false)
+      && verifier.VerifyTableEnd(tablePos);
+  }
+}
 
 }
