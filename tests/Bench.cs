@@ -9,7 +9,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// A working directory with the device file, the programmer stand-ins in Loader, and the board stand-ins that a test starts (stubs/board).
+    /// A working directory with the catalog and firmware files, the device file, the programmer
+    /// stand-ins, and the board stand-ins that a test starts (stubs/board).
     /// </summary>
     sealed class Bench : IDisposable
     {
@@ -34,10 +35,15 @@ namespace Tests
             Directory.CreateDirectory(Dir);
             Environment.CurrentDirectory = Dir;
             Environment.SetEnvironmentVariable("WIN32_STUB_DEVICES", Path.Combine(Dir, "devices.txt"));
-            // Mono starts "Loader\\avrdude.exe" as Loader/avrdude.exe.
+            // Mono looks for "./Loader\\avrdude.exe" under that name but starts Loader/avrdude.exe.
             Directory.CreateDirectory("Loader");
-            Run("ln", "-s", Path.Combine(Root, "stubs/board/avrdude.py"), "Loader/avrdude.exe");
-            Run("ln", "-s", Path.Combine(Root, "stubs/board/dfu-util.py"), "Loader/dfu-util.exe");
+            foreach (var tool in new[] { "avrdude", "dfu-util" })
+            {
+                Run("ln", "-s", Path.Combine(Root, "stubs/board/" + tool + ".py"), "Loader/" + tool + ".exe");
+                Run("ln", "-s", Path.Combine(Root, "stubs/board/" + tool + ".py"), "Loader\\" + tool + ".exe");
+            }
+            // The program's data directory is the working directory.
+            Run("ln", "-s", Path.Combine(Data, "update.upd"), Path.Combine(Data, "LORVIVIO Firmware"), ".");
         }
 
         static void Run(string file, params string[] args)

@@ -193,7 +193,7 @@ namespace MelreTo
             try
             {
                 _deviceMonitor.OnIdentifiedDevice += SawDeviceIdentification;
-                _deviceMonitor.Start(null);
+                _deviceMonitor.Start();
                 // Wakes either when SawDeviceIdentification pulses or after the timeout, and a
                 // timeout is detected by checking SawDeviceIdentification.
                 Monitor.Wait(_deviceMonitor, deviceTimeout);
@@ -247,7 +247,7 @@ namespace MelreTo
             {
                 Monitor.Enter(_deviceMonitor);
                 _deviceMonitor.OnIdentifiedDevice += SawDeviceIdentification;
-                _deviceMonitor.Start(null);
+                _deviceMonitor.Start();
                 if (!Monitor.Wait(_deviceMonitor, deviceTimeout))
                 {
                     throw new DeviceIdentificationTimeoutException();
