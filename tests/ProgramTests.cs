@@ -26,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public void IdentifyComparesTheBoardWithTheCatalog()
+        public async Task IdentifyComparesTheBoardWithTheCatalog()
         {
             using (var bench = new Bench())
             {
@@ -35,7 +35,7 @@ namespace Tests
                 bench.Start("COM9", "Rover", "1.4.0", Rover);
                 Program.UpdateData.LoadLocalData();
                 var devices = USBEnumerator.EnumerateUSBSerialPorts(null).ConvertAll(p => new ConnectedDevice(p));
-                Task.WaitAll(devices.Select(d => d.IdentifyDeviceAsync()).ToArray());
+                await Task.WhenAll(devices.Select(d => d.IdentifyDeviceAsync()));
                 Assert.Equal(new[] { Status.UpdateAvailable, Status.CurrentVersion, Status.NewerVersion }, devices.Select(d => d.Status).ToArray());
                 Assert.Equal("PrilaVia Rover", devices[0].Product.Description);
                 Assert.Equal("1.2.0", devices[0].DetectedFirmwareVersion);
@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SetVariantSendsTheVariantAndItsEncoderDivs()
+        public async Task SetVariantSendsTheVariantAndItsEncoderDivs()
         {
             using (var bench = new Bench())
             {
@@ -87,7 +87,7 @@ namespace Tests
                 board.WaitFor("COM7: encoder left 2");
                 board.WaitFor("COM7: encoder right 2");
                 // SetVariant probes again in the background; this waits for that probe.
-                Assert.True(device.IdentifyDeviceAsync().Result);
+                Assert.True(await device.IdentifyDeviceAsync());
                 device.SetVariant(null);
                 board.WaitFor("COM7: variant standard");
             }
