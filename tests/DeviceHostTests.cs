@@ -46,18 +46,24 @@ namespace Tests
             }
         }
 
+        static SerialDeviceMonitor Identified(string port, string expectedType)
+        {
+            var monitor = new SerialDeviceMonitor(port, 115200, expectedType);
+            var seen = new ManualResetEventSlim();
+            monitor.OnIdentifiedDevice += correct => seen.Set();
+            monitor.Start();
+            Assert.True(seen.Wait(5000));
+            return monitor;
+        }
+
         [Fact]
         public void MonitorIdentifiesTheBoardAndSendsToIt()
         {
             using (var bench = new Bench())
             {
                 var board = bench.Start("COM7", "Rover", "1.2.0-B2", Rover);
-                using (var monitor = new SerialDeviceMonitor("COM7", 115200, "Rover"))
+                using (var monitor = Identified("COM7", "Rover"))
                 {
-                    var seen = new ManualResetEventSlim();
-                    monitor.OnIdentifiedDevice += correct => seen.Set();
-                    monitor.Start();
-                    Assert.True(seen.Wait(5000));
                     Assert.True(monitor.HasCorrectIdentification);
                     Assert.Equal("Rover", monitor.DetectedType);
                     Assert.Equal("1.2.0", monitor.FirmwareVersion.ToString());
@@ -65,12 +71,8 @@ namespace Tests
                     Assert.True(monitor.SendString("!v fast"));
                     board.WaitFor("COM7: variant fast");
                 }
-                using (var monitor = new SerialDeviceMonitor("COM7", 115200, "Arm"))
+                using (var monitor = Identified("COM7", "Arm"))
                 {
-                    var seen = new ManualResetEventSlim();
-                    monitor.OnIdentifiedDevice += correct => seen.Set();
-                    monitor.Start();
-                    Assert.True(seen.Wait(5000));
                     Assert.True(monitor.SawDeviceIdentification);
                     Assert.False(monitor.HasCorrectIdentification);
                 }

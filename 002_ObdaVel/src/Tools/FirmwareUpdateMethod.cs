@@ -1,5 +1,6 @@
 using ObdaVel.Enumerate;
 using ObdaVel.Forms;
+using ObdaVel.Model;
 using ObdaVel.Model.Enduser;
 using System.Diagnostics;
 
@@ -36,8 +37,14 @@ namespace ObdaVel.Tools
             switch (product.UpdateStrategy)
             {
                 case UpdateStrategy.Arduino:
-                    return new ArduinoUpdateMethod(data.PathForFile("Loader\\avrdude.exe"), product.AvrdudeMicrocontroller, product.FirmwareMethod,
-                        port, firmwareFile, needsLowSpeedTouch: product.NeedsLowspeedTouch);
+                    var board = new BoardType
+                    {
+                        Name = product.Sku,
+                        AvrdudeMicrocontroller = product.AvrdudeMicrocontroller,
+                        FirmwareMethod = product.FirmwareMethod,
+                        NeedsLowspeedTouch = product.NeedsLowspeedTouch,
+                    };
+                    return new ArduinoUpdateMethod(data, board, port, firmwareFile);
                 case UpdateStrategy.DFU:
                     return new DFUUpdateMethod(data.PathForFile("Loader\\dfu-util.exe"), port, firmwareFile);
                 default:
