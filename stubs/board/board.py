@@ -119,11 +119,11 @@ class Board:
             time.sleep(0.02)
             now = time.monotonic()
             if mode == "application":
-                if self.port.is_open() and not self.args.silent and now - last_sent >= 1:
+                if not self.port.is_open():
+                    last_sent = 0.0
+                elif not self.args.silent and now - last_sent >= 1:
                     self.port.send("%s%s#%s#%s" % (PREFIX, self.args.type, self.variant, self.version))
                     last_sent = now
-                elif not self.port.is_open():
-                    last_sent = 0.0
                 for line in self.port.lines():
                     if line.startswith("!v "):
                         self.variant = line[3:].strip()
