@@ -1,6 +1,8 @@
 using ObdaVel.Enumerate;
+using ObdaVel.Forms;
 using ObdaVel.Tools;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -116,6 +118,21 @@ namespace Tests
                 Assert.True(updater.PerformUpdate());
                 board.WaitFor("COM9: dfu mode");
                 board.WaitFor("COM9: application 2.0.1");
+            }
+        }
+
+        [Fact]
+        public void DfuUpdateWithoutDfuUtilFails()
+        {
+            using (var bench = new Bench())
+            using (var dismiss = new System.Windows.Forms.Timer { Interval = 500, Enabled = true })
+            {
+                bench.Devices("USB USB\\VID_32B6&PID_0800 -");
+                // The dialog that tells of the failed start waits for the user, who dismisses it.
+                dismiss.Tick += (s, e) => System.Windows.Forms.Application.OpenForms.OfType<ToolDialog>().ToList().ForEach(d => d.Close());
+                var updater = new DFUUpdateMethod(bench.Dir + "/Loader\\missing.exe", new USBSerialPort("COM9", "USB\\VID_32B6&PID_0801&MI_00"),
+                    bench.FirmwareFile("arm-2.0.1.bin"));
+                Assert.False(updater.PerformUpdate());
             }
         }
     }

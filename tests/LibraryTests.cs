@@ -200,24 +200,29 @@ namespace Tests
 
     public class ToolDialogTests
     {
-        static (bool, int, string) Run(string script)
+        /// <summary>Returns the result and the output that the completion event hands on.</summary>
+        static (bool, int, string) Run(string file, string args)
         {
-            using (var dialog = new ToolDialog("Running", new ProcessStartInfo("/bin/sh", "-c \"" + script + "\""), 0))
+            using (var dialog = new ToolDialog("Running", new ProcessStartInfo(file, args), 0))
             {
+                string output = null;
                 // A successful run closes itself after its countdown; a failed one waits for the user.
-                dialog.OnToolCompletion += (started, code, text) => { if (!dialog.WasSuccessful) dialog.BeginInvoke(new Action(dialog.Close)); };
+                dialog.OnToolCompletion += (started, code, text) => { output = text; if (!dialog.WasSuccessful) dialog.BeginInvoke(new Action(dialog.Close)); };
                 dialog.ShowDialog();
-                return (dialog.WasSuccessful, dialog.ProcessExitCode, dialog.txtToolOutput.Text);
+                return (dialog.WasSuccessful, dialog.ProcessExitCode, output);
             }
         }
+
+        static (bool, int, string) Run(string script) => Run("/bin/sh", "-c \"" + script + "\"");
 
         [Fact]
         public void SuccessfulToolIsCaptured()
         {
-            var (ok, code, output) = Run("echo flashed; exit 0");
+            // Output written just before the exit still reaches the completion event.
+            var (ok, code, output) = Run("seq 200; echo flashed; exit 0");
             Assert.True(ok);
             Assert.Equal(0, code);
-            Assert.Contains("flashed", output);
+            Assert.Contains("\r\n200\r\nflashed\r\n", output);
         }
 
         [Fact]
@@ -226,6 +231,15 @@ namespace Tests
             var (ok, code, _) = Run("exit 3");
             Assert.False(ok);
             Assert.Equal(3, code);
+        }
+
+        [Fact]
+        public void MissingToolFailsToStart()
+        {
+            var (ok, code, output) = Run("./no-such-tool", "");
+            Assert.False(ok);
+            Assert.Equal(-1, code);
+            Assert.Equal("", output);
         }
     }
 }

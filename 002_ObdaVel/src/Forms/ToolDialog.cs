@@ -12,6 +12,9 @@ namespace ObdaVel.Forms
 		private Process _process = null;
 		private int _ticksLeft;
 		private int _expectedExitCode;
+		// Output and error each end with a null Data; the exit can be reported before that.
+		private int _openStreams = 2;
+		private bool _exitPending;
 		/// <summary>
 		/// Stays at -1 when the tool fails to start.
 		/// </summary>
@@ -84,7 +87,17 @@ namespace ObdaVel.Forms
 
 		void StartTool()
 		{
-			if(!_process.Start())
+			bool started;
+			try
+			{
+				started = _process.Start();
+			}
+			catch(System.ComponentModel.Win32Exception)
+			{
+				// A missing or non-runnable tool throws rather than returning false.
+				started = false;
+			}
+			if(!started)
 			{
 				txtToolOutput.Text += Resources.ToolDialogFailedToStart;
 				OnToolCompletion?.Invoke(DidStart, ProcessExitCode, "");
@@ -113,6 +126,10 @@ namespace ObdaVel.Forms
 			// A null Data marks the end of that stream, so each stream adds one final empty line.
 			txtToolOutput.Text += "\r\n";
 			MoveCursorToEnd();
+			if(e.Data == null && --_openStreams == 0 && _exitPending)
+			{
+				toolProcess_Exited(sender, e);
+			}
 		}
 
 		void toolProcess_OutputDataReceived (object sender, DataReceivedEventArgs e)
@@ -123,10 +140,21 @@ namespace ObdaVel.Forms
 			}
 			txtToolOutput.Text += "\r\n";
 			MoveCursorToEnd();
+			if(e.Data == null && --_openStreams == 0 && _exitPending)
+			{
+				toolProcess_Exited(sender, e);
+			}
 		}
 		
 		void toolProcess_Exited (object sender, EventArgs e)
 		{
+			// The run finishes once the exit is seen and both streams have ended, whichever is last,
+			// so the completion event and SuccessCheck get all of the output.
+			_exitPending = true;
+			if(_openStreams > 0)
+			{
+				return;
+			}
 			// The exit code must be read before the process is disposed below.
 			ProcessExitCode = _process.ExitCode;
 			if(SuccessCheck != null)

@@ -112,8 +112,8 @@ namespace ObdaVel.Tools
 
             sw.Start();
 
-            // Ends early once dfu-util reports "Found DFU:"; on timeout it returns silently and
-            // flashing is attempted anyway.
+            // Ends early once dfu-util reports "Found DFU:" or can't start; on timeout it returns
+            // silently and flashing is attempted anyway.
             while(sw.ElapsedMilliseconds < DfuOpenTimeoutMs)
             {
                 var psi = new ProcessStartInfo(DfuUtilPath, $"--device 0x32b6:0x0800 -l");
@@ -121,16 +121,25 @@ namespace ObdaVel.Tools
                 psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true;                
 
-                using (var prog = Process.Start(psi))
+                try
                 {
-                    // Reading all output before disposing also waits for dfu-util to exit, so each
-                    // poll runs one listing to completion.
-                    var output = prog.StandardOutput.ReadToEnd();
-
-                    if (output.Contains("Found DFU:"))
+                    using (var prog = Process.Start(psi))
                     {
-                        break;
+                        // Reading all output before disposing also waits for dfu-util to exit, so each
+                        // poll runs one listing to completion.
+                        var output = prog.StandardOutput.ReadToEnd();
+
+                        if (output.Contains("Found DFU:"))
+                        {
+                            break;
+                        }
                     }
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // A dfu-util that can't start lists nothing; the ToolDialog that runs it next
+                    // tells the user it failed to start.
+                    break;
                 }
 
                 Thread.Sleep(DfuOpenPollIntervalMs);
