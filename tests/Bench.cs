@@ -75,7 +75,10 @@ namespace Tests
         {
             foreach (var board in boards)
             {
-                board.Process.Kill();
+                if (!board.Process.HasExited)
+                {
+                    board.Process.Kill();
+                }
                 board.Process.WaitForExit();
             }
             Environment.CurrentDirectory = oldDir;

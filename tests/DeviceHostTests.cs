@@ -77,6 +77,11 @@ namespace Tests
                 {
                     Assert.True(monitor.SawDeviceIdentification);
                     Assert.False(monitor.HasCorrectIdentification);
+                    // Unplugging the board while it is monitored tells the subscribers.
+                    var lost = new ManualResetEventSlim();
+                    monitor.OnLostSerialPort += lost.Set;
+                    board.Process.Kill();
+                    Assert.True(lost.Wait(5000));
                 }
             }
         }

@@ -1,7 +1,9 @@
 /* LD_PRELOAD stand-in for a USB serial port's modem lines. Mono's System.IO.Ports.SerialPort sets
  * DTR and RTS when it opens a port, which a pseudo-terminal refuses ("Inappropriate ioctl for
  * device"). On a pseudo-terminal, TIOCMGET, TIOCMSET, TIOCMBIS and TIOCMBIC succeed here and keep
- * the lines' state, as they do on a USB serial port; every other call goes to the real ioctl. */
+ * the lines' state, as they do on a USB serial port; every other call goes to the real ioctl.
+ * Once its board is unplugged, a USB serial port fails its reads with an I/O error, where a
+ * pseudo-terminal whose master has closed reads as the end of the file: read gives EIO there. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
@@ -38,4 +40,16 @@ int ioctl(int fd, unsigned long request, ...)
         lines[fd] &= ~*bits;
     errno = 0;
     return 0;
+}
+
+ssize_t read(int fd, void *buf, size_t count)
+{
+    static ssize_t (*real_read)(int, void *, size_t);
+    if (!real_read)
+        real_read = (ssize_t (*)(int, void *, size_t))dlsym(RTLD_NEXT, "read");
+    ssize_t result = real_read(fd, buf, count);
+    /* isatty fails with EIO on a terminal that has hung up. */
+    if (result != 0 || count == 0 || isatty(fd) || errno != EIO)
+        return result;
+    return -1;
 }

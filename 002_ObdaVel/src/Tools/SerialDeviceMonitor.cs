@@ -57,11 +57,24 @@ namespace ObdaVel.Tools
             serialPort.DtrEnable = true;
             serialPort.Encoding = Encoding.ASCII;
             serialPort.ReadTimeout = 500;
-            serialPort.Open();
+            try
+            {
+                serialPort.Open();
+            }
+            catch(Exception)
+            {
+                // A port that doesn't open is let go, so that a later Start tries again.
+                Stop();
+                throw;
+            }
 
             if(serialPort.IsOpen)
             {
                 serialMonitorTask = Task.Run(() => MonitorSerial());
+            }
+            else
+            {
+                Stop();
             }
         }
 
@@ -203,8 +216,13 @@ namespace ObdaVel.Tools
             }
             catch (System.IO.IOException)
             {
-                // this is likely an error.  The port just got disconnected. Stop monitoring this port.
-                keepListening = false;
+                // this is likely an error.  The port just got disconnected. Stop monitoring this port,
+                // and tell the subscribers unless Stop came first.
+                if (keepListening)
+                {
+                    keepListening = false;
+                    OnLostSerialPort?.Invoke();
+                }
             }
 
         }
