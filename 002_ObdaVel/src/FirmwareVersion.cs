@@ -52,7 +52,7 @@ namespace ObdaVel
             var components = parts[0].Split(new char[] { '.' });
             if(components.Length > 3 || components.Length == 0)
             {
-                throw new ArgumentException("Invalid version string", stringVersion);
+                throw new ArgumentException("Invalid version string", nameof(stringVersion));
             }
 
             System.Int32 major = System.Int32.Parse(components[0]);

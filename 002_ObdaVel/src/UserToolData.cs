@@ -236,7 +236,7 @@ namespace ObdaVel
               {
                 candidate = p;
               }
-              else
+              else if (candidate != p)
               {
                 multipleCandidates = true;
               }
