@@ -78,6 +78,7 @@ namespace Tests
             var b = new FendeTec.Enumerate.USBDeviceId("USB\\VID_2341&PID_8036&MI_02");
             Assert.Equal("2341:8036:02", a.ToString());
             Assert.Equal(a.ToString(), b.ToString());
+            Assert.Equal("2341:8036:00", new FendeTec.Enumerate.USBDeviceId("USB\\VID_2341&PID_8036&MI_00\\6&3A2B1C&0&0000").ToString());
             Assert.Null(new USBDeviceId("USB\\VID_32B6&PID_0800").InterfaceNumber);
             Assert.Throws<ArgumentException>(() => new USBDeviceId("USB\\VID_2341"));
             Assert.Throws<ArgumentException>(() => new FendeTec.Enumerate.USBDeviceId("USB\\VID_2341&VID_2341&PID_1"));

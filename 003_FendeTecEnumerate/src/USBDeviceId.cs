@@ -27,10 +27,10 @@ namespace FendeTec.Enumerate {
             int i = hwid.IndexOf('\\');
             if (i < 0) throw new ArgumentException("invalid hardware ID", nameof(hwid));
 
-            // Only the text after the first backslash is split, so the bus prefix is skipped.
-            // Segments that match none of the prefixes below, such as a trailing instance suffix,
-            // are ignored.
-            var parts = hwid.Substring(i + 1).Split(idSplitter);
+            // Only the text between the first and a second backslash is split, so the bus prefix
+            // and an instance suffix such as "\6&3A2B&0&0000" are skipped. Segments that match none
+            // of the prefixes below are ignored.
+            var parts = hwid.Substring(i + 1).Split('\\')[0].Split(idSplitter);
             bool foundVid = false, foundPid = false, foundMi = false;
             foreach (string part in parts) {
                 // StartsWith(string) here is culture-sensitive and case-sensitive, so lowercase
