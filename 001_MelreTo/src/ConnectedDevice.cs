@@ -28,6 +28,7 @@ namespace MelreTo
 
         private SerialDeviceMonitor _deviceMonitor;
         private Task<bool> _identifyDeviceTask;
+        private readonly object _identifyDeviceLock = new object();
         /// <summary>
         /// Wait limit in milliseconds for the device to identify itself, which is 10 seconds.
         /// </summary>
@@ -108,14 +109,17 @@ namespace MelreTo
         /// </summary>
         public Task<bool> IdentifyDeviceAsync()
         {
-            if (_identifyDeviceTask != null)
+            lock (_identifyDeviceLock)
             {
-                if (_identifyDeviceTask.IsCompleted)
+                if (_identifyDeviceTask != null)
                 {
-                    _identifyDeviceTask = null;
+                    if (_identifyDeviceTask.IsCompleted)
+                    {
+                        _identifyDeviceTask = null;
+                    }
                 }
+                return _identifyDeviceTask ?? (_identifyDeviceTask = Task.Run(this.IdentifyDevice));
             }
-            return _identifyDeviceTask ?? (_identifyDeviceTask = Task.Run(this.IdentifyDevice));
         }
 
         /// <summary>
@@ -275,6 +279,7 @@ namespace MelreTo
             finally
             {
                 _deviceMonitor.Stop();
+                Monitor.Exit(_deviceMonitor);
                 _deviceMonitor.Dispose();
                 _deviceMonitor = null;
                 this.PortBusy = false;

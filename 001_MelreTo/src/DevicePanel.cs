@@ -177,9 +177,10 @@ namespace MelreTo
             // redraws the row again.
             updateButtonState();
             ContainerPanel.BringToFront();
-            // The subscription is kept but never disposed here, so the device keeps this panel
-            // alive while it exists.
+            // The subscription ends when a refresh of the list takes the row out, so the device
+            // doesn't keep a removed row alive.
             observerDisposer = device.Subscribe(this);
+            ContainerPanel.ParentChanged += (s, e) => { if (ContainerPanel.Parent == null) observerDisposer.Dispose(); };
         }
 
         /// <summary>
