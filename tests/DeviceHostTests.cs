@@ -81,6 +81,7 @@ namespace Tests
                     var lost = new ManualResetEventSlim();
                     monitor.OnLostSerialPort += lost.Set;
                     board.Process.Kill();
+                    board.Process.WaitForExit();
                     Assert.True(lost.Wait(5000));
                 }
             }
