@@ -44,7 +44,7 @@ namespace ObdaVel.Forms
 		/// </summary>
 		public bool WasSuccessful;
 		/// <summary>
-		/// Event that is triggered when the process exits.
+		/// Event that is triggered when the process has exited and all of its output has arrived.
 		/// </summary>
 		public event ToolCompletionEvent OnToolCompletion;
 
