@@ -30,7 +30,7 @@ case "${1:-}" in
     work=$root/run
     rm -rf "$work"
     mkdir -p "$work/Loader"
-    cp -r 001_MelreTo/data/. "$work/"
+    cp -r MelreTo/data/. "$work/"
     # Mono looks for "./Loader\avrdude.exe" under that name but starts Loader/avrdude.exe.
     for tool in avrdude dfu-util; do
       ln -s "$root/stubs/board/$tool.py" "$work/Loader/$tool.exe"
@@ -45,9 +45,9 @@ case "${1:-}" in
     python3 "$board" --port COM11 --type Sense --version 1.1.0 --usb 'USB\VID_2341&PID_8037&MI_00' --bootport COM12 & pids+=($!)
     trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
     if [ -n "${DISPLAY:-}" ]; then
-      stubbed mono "$root/001_MelreTo/bin/Debug/net48/MelreTo.exe"
+      stubbed mono "$root/MelreTo/bin/Debug/net48/MelreTo.exe"
     else
-      stubbed xvfb-run -a mono "$root/001_MelreTo/bin/Debug/net48/MelreTo.exe"
+      stubbed xvfb-run -a mono "$root/MelreTo/bin/Debug/net48/MelreTo.exe"
     fi
     ;;
   *)

@@ -15,7 +15,7 @@ namespace Tests
     sealed class Bench : IDisposable
     {
         public static readonly string Root = FindRoot();
-        public static readonly string Data = Path.Combine(Root, "001_MelreTo", "data");
+        public static readonly string Data = Path.Combine(Root, "MelreTo", "data");
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "bench" + Guid.NewGuid().ToString("N"));
         readonly string oldDir = Environment.CurrentDirectory;
         readonly List<Board> boards = new List<Board>();
