@@ -65,7 +65,7 @@ namespace MelreTo
                 DevicePanel pnl = new DevicePanel((4 + (58 * i)), ParentPanel, devices[i], i);
                 pnl.ShowManualUpdate = _showManualUpdate;
                 pnl.Auto_Update += new System.EventHandler(AutoUpdate_Click);
-                pnl.Manual_Update += new System.EventHandler(ManulUpdate_Click);
+                pnl.Manual_Update += new System.EventHandler(ManualUpdate_Click);
                 pnl.DoubleClick += new System.EventHandler(port_DoubleClick);
                 pnl.NarrowDevice += new System.EventHandler(NarrowDevice_Click);
                 pnl.SetVariant += new System.EventHandler(SetVariant_Click);
@@ -79,7 +79,7 @@ namespace MelreTo
         {
             if (Auto_Update != null) Auto_Update(sender, e);
         }
-        private void ManulUpdate_Click(object sender, EventArgs e)
+        private void ManualUpdate_Click(object sender, EventArgs e)
         {
             if (Manual_Update != null) Manual_Update(sender, e);
         }

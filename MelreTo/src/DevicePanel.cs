@@ -169,7 +169,7 @@ namespace MelreTo
             btnRightAction.FlatStyle = FlatStyle.Flat;
             btnRightAction.Visible = this.ShowManualUpdate;
             btnRightAction.Font = new Font("Microsoft Sans Serif", 7, FontStyle.Regular);
-            btnRightAction.Click += new System.EventHandler(ManulUpdate_Click);
+            btnRightAction.Click += new System.EventHandler(ManualUpdate_Click);
             btnRightAction.Parent = ContainerPanel;
             btnRightAction.Enabled = _actionsEnabled;
 
@@ -269,7 +269,7 @@ namespace MelreTo
             // The sender passed on is the button, whose Tag holds the device index.
             if (Auto_Update != null) Auto_Update(sender, e);
         }
-        private void ManulUpdate_Click(object sender, EventArgs e)
+        private void ManualUpdate_Click(object sender, EventArgs e)
         {
             if (Manual_Update != null) Manual_Update(sender, e);
         }

@@ -193,7 +193,7 @@ namespace ObdaVel.Enumerate
                                 }
 
                                 var portNameBuffer = new byte[512];
-                                if (AdvApi32.ReqQueryValueEx(
+                                if (AdvApi32.RegQueryValueEx(
                                     devKey,
                                     "PortName",
                                     out var portNameType,

@@ -97,13 +97,13 @@ namespace ObdaVel.Tools
         // Start the Port polling we need to detect the device node switching from
         // normal to bootloader.
 
-        var localCookie = new SerialPortWatcher();
+        var portWatcher = new SerialPortWatcher();
         // Subscribed before the reset so that a port reported by any later Poll reaches OnNewPort.
-        localCookie.OnNewPort += OnNewPort;
-        localCookie.Poll();
+        portWatcher.OnNewPort += OnNewPort;
+        portWatcher.Poll();
 
 
-        try // While we're holding _waitingForProgPort high, make sure we release
+        try // While we're holding _waitingForProgrammingPort high, make sure we release
         {
           // Set inside the try so the finally clears it on every exit, including the early
           // returns.
@@ -161,7 +161,7 @@ namespace ObdaVel.Tools
           // Busy loop that polls without sleeping until a port matches or 5000 ms pass.
           while (_programmingPort == null && timeout.ElapsedMilliseconds < SerialKnockTimeoutMs)
           {
-            localCookie.Poll();
+            portWatcher.Poll();
           }
 
           timeout.Stop();

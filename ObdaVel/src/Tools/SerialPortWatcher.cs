@@ -7,7 +7,7 @@ namespace ObdaVel.Tools
     public class SerialPortWatcher
     {
         // The serial port watcher only pays attention to USB serial port connections and disconnections.
-        public delegate void PortChangeHandler(USBSerialPort portName);
+        public delegate void PortChangeHandler(USBSerialPort port);
         public event PortChangeHandler OnNewPort;
         public event PortChangeHandler OnLostPort;
 

@@ -91,7 +91,7 @@ internal static class AdvApi32
     /// The API reads the size as bytes, but Capacity counts chars. So a capacity of 256 lets at
     /// most 128 UTF-16 chars be written, terminator included.
     /// </summary>
-    public static Win32ErrorCode ReqQueryValueEx(
+    public static Win32ErrorCode RegQueryValueEx(
         SafeRegistryHandle hKey,
         string valueName,
         out RegValueType lpType,
@@ -107,7 +107,7 @@ internal static class AdvApi32
         return Ret;
     }
 
-    public static Win32ErrorCode ReqQueryValueEx(
+    public static Win32ErrorCode RegQueryValueEx(
         SafeRegistryHandle hKey,
         string valueName,
         out RegValueType lpType,
