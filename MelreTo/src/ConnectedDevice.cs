@@ -349,8 +349,7 @@ namespace MelreTo
             {
                 throw new FirmwareUpdateException("Product not set");
             }
-            string local_file = null;
-            local_file = Program.UpdateData.PathForFirmwareFile(this.Product.FirmwareFileName);
+            string local_file = Program.UpdateData.PathForFirmwareFile(this.Product.FirmwareFileName);
             if ( !File.Exists(local_file))
             {
                 throw new FirmwareUpdateException("Unable to find local firmware file");

@@ -55,15 +55,15 @@ namespace ObdaVel
                 throw new ArgumentException("Invalid version string", nameof(stringVersion));
             }
 
-            System.Int32 major = System.Int32.Parse(components[0]);
-            System.Int32 minor = 0;
-            System.Int32 patch = 0;
+            int major = int.Parse(components[0]);
+            int minor = 0;
+            int patch = 0;
             if(components.Length > 1)
             {
-                minor = System.Int32.Parse(components[1]);
+                minor = int.Parse(components[1]);
                 if(components.Length > 2)
                 {
-                    patch = System.Int32.Parse(components[2]);
+                    patch = int.Parse(components[2]);
                 }
             }
 

@@ -80,7 +80,7 @@ namespace ObdaVel.Enumerate
                         UInt16 hwProductId = UInt16.Parse(item.Substring(4), NumberStyles.AllowHexSpecifier);
                         if (hwProductId != _ProductId)
                         {
-                            return false; ;
+                            return false;
                         }
                         sawMatch = true;
                     }

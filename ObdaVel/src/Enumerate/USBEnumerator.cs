@@ -18,7 +18,7 @@ namespace ObdaVel.Enumerate
             {
                 if ((buf[i] == 0) && (buf[i+1] == 0))
                 {
-                    return System.Text.Encoding.Unicode.GetString(buf, 0, i);
+                    return Encoding.Unicode.GetString(buf, 0, i);
                 }
             }
             return "";
@@ -36,14 +36,14 @@ namespace ObdaVel.Enumerate
                         // double string termination - end of array
                         return result;
                     }
-                    result.Add(System.Text.Encoding.Unicode.GetString(buf, i0, i - i0));
+                    result.Add(Encoding.Unicode.GetString(buf, i0, i - i0));
                     i0 = i + 2;
                 }
             }
             return result;
         }
 
-        public static System.Collections.Generic.List<USBSerialPort> EnumerateUSBSerialPorts(List<USBDeviceFilter> deviceFilter)
+        public static List<USBSerialPort> EnumerateUSBSerialPorts(List<USBDeviceFilter> deviceFilter)
         {
             var result = new List<USBSerialPort>();
             var usbPorts = enumerateUSBSerialPortsForTree(deviceFilter, "USB");

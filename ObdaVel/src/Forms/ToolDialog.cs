@@ -121,7 +121,7 @@ namespace ObdaVel.Forms
 		{
 			if(e.Data != null)
 			{
-				txtToolOutput.Text += e.Data.ToString();
+				txtToolOutput.Text += e.Data;
 			}
 			// A null Data marks the end of that stream, so each stream adds one final empty line.
 			txtToolOutput.Text += "\r\n";
@@ -136,7 +136,7 @@ namespace ObdaVel.Forms
 		{
 			if(e.Data != null)
 			{
-				txtToolOutput.Text += e.Data.ToString();
+				txtToolOutput.Text += e.Data;
 			}
 			txtToolOutput.Text += "\r\n";
 			MoveCursorToEnd();

@@ -196,9 +196,7 @@ namespace ObdaVel.Tools
       // We wiht launch Arduino AVRDUDE with some arguments
       var programmer = new AvrdudeProgrammer(AvrdudePath, AvrdudeMicrocontroller, AvrdudeUpdateMethod, _programmingPort.PortName, BaudRate);
 
-      var programmerArgs = programmer.WriteApplicationFirmware(FirmwareFileName);
-
-      return programmerArgs;
+      return programmer.WriteApplicationFirmware(FirmwareFileName);
     }
   }
 

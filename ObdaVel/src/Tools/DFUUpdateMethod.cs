@@ -116,7 +116,7 @@ namespace ObdaVel.Tools
             // silently and flashing is attempted anyway.
             while(sw.ElapsedMilliseconds < DfuOpenTimeoutMs)
             {
-                var psi = new ProcessStartInfo(DfuUtilPath, $"--device 0x32b6:0x0800 -l");
+                var psi = new ProcessStartInfo(DfuUtilPath, "--device 0x32b6:0x0800 -l");
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true;                

@@ -160,7 +160,7 @@ internal static class SetupApi
         // PropertyBufferSize counts bytes. A capacity of 256 passes 257, which is less than the
         // 514 bytes that 257 UTF-16 chars occupy.
         var localBufferSize = (uint)(PropertyBuffer.Capacity + /* null-terminator? */ 1);
-        var retVal = SetupDiGetDeviceRegistryPropertyW(
+        return SetupDiGetDeviceRegistryPropertyW(
             DeviceInfoSet,
             ref deviceInfoData,
             Property,
@@ -169,8 +169,6 @@ internal static class SetupApi
             localBufferSize,
             out RequiredSize
         );
-
-        return retVal;
     }
 
     internal static bool SetupDiGetDeviceRegistryProperty(
@@ -185,7 +183,7 @@ internal static class SetupApi
         // The array length is passed as the byte size. RequiredSize is reported even when the call
         // fails, so the caller can size a retry.
         var localBufferSize = (uint)PropertyBuffer.Length;
-        var retVal = SetupDiGetDeviceRegistryPropertyW(
+        return SetupDiGetDeviceRegistryPropertyW(
             DeviceInfoSet,
             ref deviceInfoData,
             Property,
@@ -194,7 +192,5 @@ internal static class SetupApi
             localBufferSize,
             out RequiredSize
         );
-
-        return retVal;
     }
 }
